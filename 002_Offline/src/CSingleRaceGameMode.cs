@@ -1,0 +1,64 @@
+using Microsoft.Xna.Framework;
+using Engine.Gui;
+using Engine.Input;
+using Engine.Online;
+using Engine.Audio;
+using Engine.Physics;
+using Engine.Graphics;
+using Engine.Games;
+using Engine.Games.Racing;
+using Engine.Models;
+
+
+namespace OffRoad
+{
+class CSingleRaceGameMode : CGameMode
+{
+
+public CSingleRaceGameMode(CLayerParams param)
+    : base(param)
+{
+    IsSingleRace = true;
+}
+
+protected override IFreeCamera FreeCamera
+{
+    get
+    {
+        return CameraManager.GetCamera<IFreeCamera>("Free");
+    }
+}
+
+protected override void OnOpen(object param)
+{
+    base.OnOpen(param);
+    LayerManager.OpenLayer("RaceSetupMenu", this);
+}
+
+protected override void OnClose(bool closingAllLayers)
+{
+    base.OnClose(closingAllLayers);
+
+    if(false == closingAllLayers)
+    {
+        LayerManager.OpenLayer("SinglePlayerMenu", null); // open menu screen
+    }
+}
+
+public override void Update(TTime elapsed)
+{
+    base.Update(elapsed);
+}
+    
+public override void QuitRace(bool closingAllLayers)
+{
+    base.QuitRace(closingAllLayers);
+
+    if(false == closingAllLayers)
+    {
+        LayerManager.OpenLayer("RaceSetupMenu", this);
+    }
+}
+
+}
+}
