@@ -148,7 +148,7 @@ namespace Concurrency
       byte[] b = CreateSaveBytes();
       if (b != null)
       {
-        store.Save(b);
+        store.SaveUsageState(b);
       }
 
       return false;
@@ -159,7 +159,7 @@ namespace Concurrency
     {
       _loaded = true;
 
-      byte[] b = store.GetData();
+      byte[] b = store.LoadUsageState();
       if (b != null)
       {
         LoadFromBytes(b);
@@ -230,6 +230,7 @@ namespace Concurrency
     {
       get
       {
+        Initialize();
         if (clockRollbackState == -1)
         {
           clockRollbackState = (DetectClockRollback()) ? 1 : 0;
@@ -244,7 +245,7 @@ namespace Concurrency
     {
       Initialize();
 
-      if (!store.ValidateData)
+      if ((store.Features & LicenseFlags.TracksUsage) == 0)
         return false;
 
       DateTime date = DateTime.Now;
@@ -338,7 +339,7 @@ namespace Concurrency
         b = new byte[0];
       if (b != null)
       {
-        store.SaveValues(b);
+        store.SaveSettingsState(b);
       }
 
       return false;
@@ -349,7 +350,7 @@ namespace Concurrency
     {
       IsLoaded = true;
 
-      byte[] data = store.GetValueData();
+      byte[] data = store.LoadSettingsState();
       if (data != null && data.Length > 0)
       {
         LoadFromBytes(data);
