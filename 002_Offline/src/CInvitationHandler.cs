@@ -2,6 +2,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using Engine.Input;
 using Engine.Online;
 using Engine.Gui;
+using Engine.Gui.API;
 using Engine.Games;
 using Engine.Games.Racing;
 

@@ -1,12 +1,14 @@
 using Microsoft.Xna.Framework.GamerServices;
+using Engine;
 using Engine.Gui;
+using Engine.Gui.API;
 using Engine.Input;
 using Engine.Online;
+using Engine.Online.API;
 using Engine.Audio;
 using Engine.Physics;
-using Engine.Models;
 using Engine.Graphics;
-using Engine.Profiles;
+using Engine.Graphics.API;
 using Engine.Games;
 using Engine.Games.Racing;
 

@@ -10,7 +10,6 @@ using Engine.Physics;
 using Engine.Graphics;
 using Engine.Games;
 using Engine.Games.Racing;
-using Engine.Models;
 
 namespace OffRoad
 {

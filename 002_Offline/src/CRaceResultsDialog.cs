@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
+using Engine;
 using Engine.Gui;
 using Engine.Input;
 using Engine.Audio;
@@ -11,7 +12,6 @@ using Engine.Physics;
 using Engine.Graphics;
 using Engine.Games;
 using Engine.Games.Racing;
-using Engine.Models;
 
 namespace OffRoad
 {

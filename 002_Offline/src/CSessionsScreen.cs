@@ -1,5 +1,7 @@
+using Engine;
 using Engine.Online;
 using Engine.Gui;
+using Engine.Gui.API;
 using Engine.Games;
 
 namespace OffRoad

@@ -11,7 +11,6 @@ using Engine.Physics;
 using Engine.Graphics;
 using Engine.Games;
 using Engine.Games.Racing;
-using Engine.Models;
 
 namespace OffRoad
 {

@@ -1,13 +1,15 @@
 using Microsoft.Xna.Framework;
+using Engine;
 using Engine.Gui;
+using Engine.Gui.API;
 using Engine.Input;
 using Engine.Online;
 using Engine.Audio;
 using Engine.Physics;
 using Engine.Graphics;
+using Engine.Graphics.API;
 using Engine.Games;
 using Engine.Games.Racing;
-using Engine.Models;
 
 
 namespace OffRoad

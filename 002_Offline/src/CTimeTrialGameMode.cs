@@ -3,15 +3,17 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
+using Engine;
 using Engine.Gui;
+using Engine.Gui.API;
 using Engine.Input;
 using Engine.Online;
 using Engine.Audio;
 using Engine.Physics;
 using Engine.Graphics;
+using Engine.Graphics.API;
 using Engine.Games;
 using Engine.Games.Racing;
-using Engine.Models;
 
 
 namespace OffRoad

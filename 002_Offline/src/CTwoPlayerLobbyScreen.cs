@@ -1,11 +1,12 @@
 using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Engine;
 using Engine.Gui;
+using Engine.Gui.API;
 using Engine.Input;
 using Engine.Games;
 using Engine.Games.Racing;
-using Engine.Models;
 
 namespace OffRoad
 {  

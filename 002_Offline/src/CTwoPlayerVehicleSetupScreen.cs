@@ -1,10 +1,10 @@
+using Engine;
 using Engine.Gui;
 using Engine.Input;
 using Engine.Physics;
 using Engine.Audio;
 using Engine.Games;
 using Engine.Games.Racing;
-using Engine.Models;
 
 namespace OffRoad
 {

@@ -7,7 +7,6 @@ using Engine.Gui;
 using Engine.Gui.API;
 using Engine.Input;
 using Engine.Input.API;
-using Engine.World.API;
 
 namespace OffRoad
 {

@@ -1,6 +1,5 @@
 using Engine.Gui;
 using Engine.Games.Racing;
-using Engine.Audio.API;
 
 namespace OffRoad
 {

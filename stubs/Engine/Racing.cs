@@ -1,0 +1,158 @@
+// Stand-in for the maker's racing engine (namespaces Engine.Games.Racing, Engine.Games,
+// Engine.Physics): the game loop on a text screen, the racing database, game modes and the
+// race's layers. Written from the game's calls (see README).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Engine.Games.API;
+using Engine.Graphics.API;
+using Engine.Gui;
+using Engine.Gui.API;
+using Engine.Input;
+using Engine.Input.API;
+using Engine.Online.API;
+
+namespace Engine.Games.Racing {
+  // Reads the game's data, creates its layers, opens the start layer and runs one command a line.
+  public class CRacingGame : IDisposable {
+    private string mGameParams, mRacingParams;
+
+    public CRacingGame(string gameParams, string racingParams) {
+      mGameParams = gameParams;
+      mRacingParams = racingParams;
+    }
+
+    private static XElement LoadData(string name) {
+      return XElement.Load(Path.Combine(AppContext.BaseDirectory, "Content", name + ".xml"));
+    }
+
+    public void Run() {
+      Start();
+      string line;
+      while(LayerManager.AnyLayerOpen && (line = Console.ReadLine()) != null && line.Trim() != "quit") {
+        Command(line);
+      }
+    }
+
+    internal void Start() {
+      XElement game = LoadData(mGameParams);
+      XElement racing = LoadData(mRacingParams);
+      LayerManager.Reset();
+      ScoreBoardManager.Load(game);
+      CDatabase.Singleton = new CDatabase(racing);
+      SessionManager.InvitationHandlerClass = (string)game.Attribute("InvitationHandler");
+      ControllerManager.SignIn((string)game.Attribute("ProfileName"), (string)game.Attribute("ProfileData"));
+      foreach(XElement element in game.Elements("Layer")) {
+        CLayerParams param = new CLayerParams(element);
+        string className = (string)element.Attribute("Class");
+        LayerManager.AddLayer(className != null ? (CLayer)CReflectionHelper.CreateInstance(className, param) : new CDialog(param));
+      }
+      LayerManager.OpenLayer((string)game.Attribute("StartLayer"), null);
+      LayerManager.Print(Console.Out);
+    }
+
+    // Runs one command for a controller, then one frame (or the frames of "wait MS"), then prints the screen.
+    internal void Command(string line) {
+      string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+      EControllerId controllerId = EControllerId.ePlayer1;
+      if(words.Length > 1 && words[0] == "p2") {
+        controllerId = EControllerId.ePlayer2;
+        words = words.Skip(1).ToArray();
+      }
+      if(words.Length == 0) {
+        return;
+      }
+      int frames = 1;
+      if(words[0] == "wait") {
+        frames = Math.Max(1, CStringHelper.StringToInt(words.Length > 1 ? words[1] : "") / 50);
+      }
+      else {
+        LayerManager.HandleInput(words, controllerId);
+      }
+      for(int frame = 0; frame < frames; ++frame) {
+        LayerManager.Update(new TTime(50));
+      }
+      LayerManager.Print(Console.Out);
+    }
+
+    public void Dispose() {
+      LayerManager.CloseAllLayers();
+    }
+  }
+
+  public enum ECareerDifficultyLevel {
+    EASY,
+    MEDIUM,
+    HARD
+  }
+
+  public class CTrackParams {
+    public string TrackName { get; internal set; }
+    public string MiniMap { get; internal set; }
+    public bool AvailableInDemo { get; internal set; }
+  }
+
+  // An objective: for each difficulty, the place to reach, the laps, its texts and the score per place.
+  public class CObjective {
+    internal string Name;
+    internal XElement[] Levels;
+
+    private XElement Level(int difficulty) {
+      return Levels[Math.Max(0, Math.Min(difficulty, Levels.Length - 1))];
+    }
+
+    public int GetPosition(int difficulty) {
+      return (int)Level(difficulty).Attribute("Place");
+    }
+
+    public int GetLaps(int difficulty) {
+      return (int)Level(difficulty).Attribute("Laps");
+    }
+
+    public string GetDescription(int difficulty) {
+      return (string)Level(difficulty).Attribute("Description");
+    }
+
+    public string GetRewardDescription(int difficulty) {
+      return (string)Level(difficulty).Attribute("Reward");
+    }
+
+    // The score for a place (0: not raced) at a difficulty.
+    public int GetScore(int difficulty, int position) {
+      string[] scores = ((string)Level(difficulty).Attribute("Scores")).Split('|');
+      return position > 0 && position <= scores.Length ? int.Parse(scores[position - 1]) : 0;
+    }
+  }
+
+  // The racing data: tracks, objectives and arcade races.
+  public class CDatabase {
+    internal List<CTrackParams> Tracks;
+    internal List<CObjective> Objectives;
+
+    public static CDatabase Singleton { get; internal set; }
+
+    internal CDatabase(XElement data) {
+      Tracks = data.Elements("Track").Select(track => new CTrackParams() {
+        TrackName = (string)track.Attribute("Name"), MiniMap = (string)track.Attribute("MiniMap"),
+        AvailableInDemo = (bool?)track.Attribute("Demo") ?? false
+      }).ToList();
+      Objectives = data.Elements("Objective").Select(objective => new CObjective() {
+        Name = (string)objective.Attribute("Name"), Levels = objective.Elements("Level").ToArray()
+      }).ToList();
+    }
+
+    public CTrackParams GetTrackParams(string trackName) {
+      return Tracks.Find(track => track.TrackName == trackName);
+    }
+
+    public int GetTrackIndex(string trackName) {
+      return Tracks.FindIndex(track => track.TrackName == trackName);
+    }
+
+    public CObjective GetObjective(string name) {
+      return Objectives.Find(objective => objective.Name == name);
+    }
+  }
+}
