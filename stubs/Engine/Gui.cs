@@ -152,6 +152,7 @@ namespace Engine.Gui {
     private Dictionary<string, Action<bool>> mFocusCallbacks = new Dictionary<string, Action<bool>>();
     private Dictionary<string, Action<CSpinner, int>> mSpinnerCallbacks = new Dictionary<string, Action<CSpinner, int>>();
     private CWindow mFocus;
+    private bool mCancelled;
 
     public CMenu(CLayerParams param) : base(param) {
     }
@@ -247,11 +248,19 @@ namespace Engine.Gui {
       }
     }
 
+    // By default b closes this layer and opens its parent, once the game's override has run.
     protected virtual void OnCancel(TAction action, EControllerId controllerId) {
-      bool wasOpen = IsOpen;
-      CloseThisLayer();
-      if(wasOpen && Parent != null) {
-        LayerManager.OpenLayer(Parent, null);
+      mCancelled = true;
+    }
+
+    private void Cancel(EControllerId controllerId) {
+      mCancelled = false;
+      OnCancel(default(TAction), controllerId);
+      if(mCancelled && IsOpen) {
+        CloseThisLayer();
+        if(Parent != null) {
+          LayerManager.OpenLayer(Parent, null);
+        }
       }
     }
 
@@ -280,7 +289,7 @@ namespace Engine.Gui {
         case "left": ChangeSpinner(-1); break;
         case "right": ChangeSpinner(1); break;
         case "a": OnAccept(default(TAction), controllerId); break;
-        case "b": OnCancel(default(TAction), controllerId); break;
+        case "b": Cancel(controllerId); break;
         case "x": OnXButtonPressed(default(TAction), controllerId); break;
         case "y": OnYButtonPressed(default(TAction), controllerId); break;
         default: return false;
