@@ -31,6 +31,8 @@ namespace Engine.Gui {
     public string Name { get; internal set; }
     public string TextureName { get; set; }
 
+    // Buttons and spinners take the focus, disabled ones too (their hints show), but a disabled
+    // one cannot be pressed or changed.
     internal virtual bool Focusable { get { return false; } }
 
     internal virtual string Describe() {
@@ -205,12 +207,7 @@ namespace Engine.Gui {
 
     protected void ResetFocus() {
       ClearFocus();
-      SetFocus(VisibleWindows.FirstOrDefault(CanFocus));
-    }
-
-    // A disabled button takes the focus (its hints show) but cannot be pressed.
-    private static bool CanFocus(CWindow window) {
-      return window.Focusable;
+      SetFocus(VisibleWindows.FirstOrDefault(window => window.Focusable));
     }
 
     private void SetFocus(CWindow window) {
@@ -271,7 +268,7 @@ namespace Engine.Gui {
     }
 
     internal virtual void OnUpDown(int step) {
-      List<CWindow> windows = VisibleWindows.Where(CanFocus).ToList();
+      List<CWindow> windows = VisibleWindows.Where(window => window.Focusable).ToList();
       int index = windows.IndexOf(mFocus) + step;
       if(index >= 0 && index < windows.Count) {
         ClearFocus();
