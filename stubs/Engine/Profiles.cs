@@ -168,6 +168,7 @@ namespace Engine.Games {
     private int mBoardIndex;
     private int mFirstRow;
     private bool mShowingGlobal;
+    private List<string> mRows;
 
     public TTime ScrollingDelay { get; set; }
     public string ScoreDisplayFormat { get; set; }
@@ -199,7 +200,11 @@ namespace Engine.Games {
       ShowBoard();
     }
 
+    // Reads the board's entries once, as rows in the game's formats.
     private void ShowBoard() {
+      ScoreBoardManager.CScoreBoard board = ScoreBoardManager.Boards[mBoardIndex];
+      mRows = ScoreBoardManager.GetEntries(board, mShowingGlobal).Select((entry, index) => string.Format(board.Time ? TimeDisplayFormat : ScoreDisplayFormat,
+        index + 1, entry.Key, board.Time ? new TTime(entry.Value).ToString() : entry.Value.ToString())).ToList();
       mFirstRow = 0;
       ChangeLabelText(ScoreBoardDescriptionLabel, new StringBuilder(ScoreBoardManager.Boards[mBoardIndex].Description));
       UpdateTitle(mShowingGlobal);
@@ -208,21 +213,13 @@ namespace Engine.Games {
 
     private void ShowArrows() {
       ShowUpArrow(mFirstRow > 0);
-      ShowDownArrow(mFirstRow + VisibleRows < Rows.Count);
+      ShowDownArrow(mFirstRow + VisibleRows < mRows.Count);
     }
 
     internal override void OnUpDown(int step) {
-      if(mFirstRow + step >= 0 && mFirstRow + step + VisibleRows <= Rows.Count) {
+      if(mFirstRow + step >= 0 && mFirstRow + step + VisibleRows <= mRows.Count) {
         mFirstRow += step;
         ShowArrows();
-      }
-    }
-
-    private List<string> Rows {
-      get {
-        ScoreBoardManager.CScoreBoard board = ScoreBoardManager.Boards[mBoardIndex];
-        return ScoreBoardManager.GetEntries(board, mShowingGlobal).Select((entry, index) => string.Format(board.Time ? TimeDisplayFormat : ScoreDisplayFormat,
-          index + 1, entry.Key, board.Time ? new TTime(entry.Value).ToString() : entry.Value.ToString())).ToList();
       }
     }
 
@@ -237,11 +234,10 @@ namespace Engine.Games {
 
     internal override void Print(TextWriter writer) {
       base.Print(writer);
-      List<string> rows = Rows;
-      foreach(string row in rows.Skip(mFirstRow).Take(VisibleRows)) {
+      foreach(string row in mRows.Skip(mFirstRow).Take(VisibleRows)) {
         writer.WriteLine("    " + row);
       }
-      if(rows.Count == 0) {
+      if(mRows.Count == 0) {
         writer.WriteLine("    (no entries)");
       }
     }
