@@ -90,6 +90,7 @@ namespace Engine.Gui {
 
     internal string Name { get { return mParams.Name; } }
     internal string Parent { get { return mParams.Parent; } }
+    internal XElement Data { get { return mParams.Data; } }
     internal IEnumerable<CWindow> VisibleWindows { get { return mWindows.Where(window => !window.Hidden); } }
 
     public bool IsOpen { get; private set; }
@@ -403,8 +404,10 @@ namespace Engine.Gui.API {
 
     public static void OpenLayer(CLayer layer, object param) {
       if(layer != null) {
+        // Dialogs stay above the other layers: a layer opened while one is open waits behind it.
         mOpenLayers.Remove(layer);
-        mOpenLayers.Add(layer);
+        int dialog = layer is CDialog ? -1 : mOpenLayers.FindIndex(open => open is CDialog);
+        mOpenLayers.Insert(dialog >= 0 ? dialog : mOpenLayers.Count, layer);
         layer.Open(param);
       }
     }

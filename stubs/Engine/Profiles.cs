@@ -15,10 +15,13 @@ using Engine.Input.API;
 using Engine.Storage;
 
 namespace Engine.Games.Racing {
-  // A player's profile: the engine's settings, then the game's own data (SaveData/LoadData).
+  // A player's profile: the engine's settings (options, vehicle setup, target lap times per track),
+  // then the game's own data (SaveData/LoadData).
   public abstract class CCommonProfileData {
     private string mUserName;
     internal int SoundVolume = 10, MusicVolume = 10, VoiceVolume = 10, SpeedDisplay;
+    internal int Autobrakes, Steering, Vibration;
+    internal Dictionary<string, long> TargetTimes = new Dictionary<string, long>();
 
     public int VehicleModelIndex { get; set; }
     public int VehicleTextureIndex { get; set; }
@@ -37,6 +40,14 @@ namespace Engine.Games.Racing {
         writer.Write(SpeedDisplay);
         writer.Write(VehicleModelIndex);
         writer.Write(VehicleTextureIndex);
+        writer.Write(Autobrakes);
+        writer.Write(Steering);
+        writer.Write(Vibration);
+        writer.Write(TargetTimes.Count);
+        foreach(KeyValuePair<string, long> target in TargetTimes) {
+          writer.Write(target.Key);
+          writer.Write(target.Value);
+        }
         SaveData(writer);
       }
     }
@@ -50,6 +61,12 @@ namespace Engine.Games.Racing {
           SpeedDisplay = reader.ReadInt32();
           VehicleModelIndex = reader.ReadInt32();
           VehicleTextureIndex = reader.ReadInt32();
+          Autobrakes = reader.ReadInt32();
+          Steering = reader.ReadInt32();
+          Vibration = reader.ReadInt32();
+          for(int count = reader.ReadInt32(); count > 0; --count) {
+            TargetTimes[reader.ReadString()] = reader.ReadInt64();
+          }
           LoadData(reader);
         }
       }

@@ -53,7 +53,7 @@ namespace Engine.Games.Racing {
       LayerManager.Print(Console.Out);
     }
 
-    // Runs one command for a controller, then one frame (or the frames of "wait MS"), then prints the screen.
+    // Runs one command for a controller, then its frames of 50 ms, then prints the screen.
     internal void Command(string line) {
       string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
       EControllerId controllerId = EControllerId.ePlayer1;
@@ -64,11 +64,9 @@ namespace Engine.Games.Racing {
       if(words.Length == 0) {
         return;
       }
-      int frames = 1;
-      if(words[0] == "wait") {
-        frames = Math.Max(1, CStringHelper.StringToInt(words.Length > 1 ? words[1] : "") / 50);
-      }
-      else {
+      // A command that ends in a number of milliseconds (wait, drive, steer left ...) runs that long.
+      int frames = Math.Max(1, CStringHelper.StringToInt(words[words.Length - 1]) / 50);
+      if(words[0] != "wait") {
         LayerManager.HandleInput(words, controllerId);
       }
       for(int frame = 0; frame < frames; ++frame) {
@@ -89,6 +87,10 @@ namespace Engine.Games.Racing {
   }
 
   public class CTrackParams {
+    internal float Length;
+    internal TTime TargetTime;
+    internal int ScoreBoard;
+
     public string TrackName { get; internal set; }
     public string MiniMap { get; internal set; }
     public bool AvailableInDemo { get; internal set; }
@@ -126,22 +128,42 @@ namespace Engine.Games.Racing {
     }
   }
 
-  // The racing data: tracks, objectives and arcade races.
+  // The racing data: tracks, objectives, arcade races, computer drivers, speeds and the race's layers.
   public class CDatabase {
+    private XElement mData;
     internal List<CTrackParams> Tracks;
     internal List<CObjective> Objectives;
+    internal List<XElement> ArcadeRaces, Computers;
+    internal IVoicePlayer VoicePlayer;
 
     public static CDatabase Singleton { get; internal set; }
 
     internal CDatabase(XElement data) {
+      mData = data;
       Tracks = data.Elements("Track").Select(track => new CTrackParams() {
         TrackName = (string)track.Attribute("Name"), MiniMap = (string)track.Attribute("MiniMap"),
-        AvailableInDemo = (bool?)track.Attribute("Demo") ?? false
+        AvailableInDemo = (bool?)track.Attribute("Demo") ?? false, Length = (float)track.Attribute("Length"),
+        TargetTime = new TTime((long)track.Attribute("TargetTime")), ScoreBoard = (int)track.Attribute("ScoreBoard")
       }).ToList();
+      ArcadeRaces = data.Elements("ArcadeRace").ToList();
+      Computers = data.Elements("Computer").ToList();
+      VoicePlayer = (IVoicePlayer)CReflectionHelper.CreateInstance((string)data.Attribute("VoicePlayer"));
       Objectives = data.Elements("Objective").Select(objective => new CObjective() {
         Name = (string)objective.Attribute("Name"), Levels = objective.Elements("Level").ToArray()
       }).ToList();
     }
+
+    // The name of the race's layer of a kind: Countdown, DriverDisplay, Classification, Results, Podium, Pause.
+    internal string LayerName(string kind) {
+      return (string)mData.Attribute(kind + "Layer");
+    }
+
+    // A speed that the data gives in km/h, in m/s.
+    internal float Speed(string name) {
+      return (float)mData.Attribute(name) / 3.6f;
+    }
+
+    internal float HalfWidth { get { return (float)mData.Attribute("HalfWidth"); } }
 
     public CTrackParams GetTrackParams(string trackName) {
       return Tracks.Find(track => track.TrackName == trackName);

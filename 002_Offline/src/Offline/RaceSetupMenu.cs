@@ -110,9 +110,11 @@ namespace OffRoad {
       if(mGameMode != null) {
         bool reverseTrack = mGameMode.CurrentRaceParams.ReverseTrack;
         int lapCount = mGameMode.CurrentRaceParams.LapCount;
+        int difficulty = mGameMode.CurrentRaceParams.Difficulty;
         mGameMode.SelectRace(spinnerValue);
         mGameMode.CurrentRaceParams.ReverseTrack = reverseTrack;
         mGameMode.CurrentRaceParams.LapCount = lapCount;
+        mGameMode.CurrentRaceParams.Difficulty = difficulty;
 
         CTrackParams trackParams = CDatabase.Singleton.GetTrackParams(mGameMode.CurrentRaceParams.TrackName);
 
