@@ -8,7 +8,8 @@ using Xunit;
 
 namespace OffRoad.Tests {
   // Runs the game as its player does: Program.Main reads the typed commands and prints the
-  // screens. An Action among the commands is the test's own call, made between two commands.
+  // screens. An Action among the commands is the test's own call, made between two commands; a
+  // string[] among them is a run of commands.
   public abstract class Game : IDisposable {
     protected readonly string Storage = Path.Combine(Path.GetTempPath(), "offroad-tests-" + Guid.NewGuid().ToString("N"));
     protected static readonly string GameParams = Path.Combine(AppContext.BaseDirectory, "Content", "GameParams.xml");
@@ -49,7 +50,7 @@ namespace OffRoad.Tests {
       private Queue<object> mCommands;
 
       public Commands(object[] commands) {
-        mCommands = new Queue<object>(commands);
+        mCommands = new Queue<object>(commands.SelectMany(command => command as string[] ?? new[] { command }));
       }
 
       public override string ReadLine() {
