@@ -1,5 +1,5 @@
-// Stand-in for the maker's engine game modes and race layers (namespaces Engine.Games.Racing,
-// Engine.Physics), written from the game's calls (see README).
+// Stand-in for the maker's engine game modes, race layers and vehicle setup menus (namespace
+// Engine.Games.Racing), written from the game's calls (see README).
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
-// Stand-in for the maker's racing engine (namespaces Engine.Games.Racing, Engine.Games,
-// Engine.Physics): the game loop on a text screen, the racing database, game modes and the
-// race's layers. Written from the game's calls (see README).
+// Stand-in for the maker's racing engine (namespace Engine.Games.Racing): the game loop on a text
+// screen and the racing database. Written from the game's calls (see README).
 using System;
 using System.Collections.Generic;
 using System.IO;
