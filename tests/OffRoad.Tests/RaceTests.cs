@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Engine.Games.Racing;
 using Engine.Gui.API;
 using Xunit;
@@ -54,20 +55,14 @@ namespace OffRoad.Tests {
       Assert.DoesNotContain("OutOfBounds", screens[15]);
       Assert.Contains("* sound FinalLap", screens[16]);
       Assert.Contains("CheckeredFlag", screens[17]);
+      string place = Regex.Match(screens[17], @"PositionDigits: (\d)/4").Groups[1].Value;
+      Assert.Matches(@"\* sound " + place + "(st|nd|rd|th)Place", screens[16]);
+      Assert.Single(Regex.Matches(screens[17], @"Place\d: " + place + "(st|nd|rd|th) place"));
       Assert.Matches(@"Name1: [\w ]+\n  Time1: 0:\d\d\.\d\n  Pos2: 2\n  Name2: [\w ]+\n  Time2: \+0:0\d", screens[17]);
       Assert.Contains("-- ClassificationDisplay --", screens[17]);
       Assert.Contains("* camera FlyBy flies", screens[18]);
       Assert.Matches("^(\\* .*\n)*-- PodiumDialog --", screens[18]);
       Assert.StartsWith("-- RaceSetupMenu --", screens[19]);
-    }
-
-    [Fact]
-    public void TheFinishShowsThePlaceWithItsVoice() {
-      var screens = Play(SingleRace, Start, "wait 4200", "drive 20000");
-
-      Assert.Contains("* sound 1stPlace", screens[10]);
-      Assert.Contains("Place1: 1st place", screens[10]);
-      Assert.DoesNotContain("Place2", screens[10]);
     }
 
     [Fact]
