@@ -70,11 +70,14 @@ namespace Engine.Games.Racing {
 
     private static CDatabase Database { get { return CDatabase.Singleton; } }
 
+    // The mode keeps its races and the selected one from one opening to the next, as the race
+    // setup menu keeps its spinners.
     protected override void OnOpen(object param) {
-      mRaces = (string)Data.Attribute("Races") == "Arcade"
-        ? Database.ArcadeRaces.Select(race => new CRaceParams() { TrackName = (string)race.Attribute("Track"), Objective = (string)race.Attribute("Objective"), LapCount = 1 }).ToList()
-        : Database.Tracks.Select(track => new CRaceParams() { TrackName = track.TrackName, LapCount = 1 }).ToList();
-      CurrentRaceIndex = 0;
+      if(mRaces.Count == 0) {
+        mRaces = (string)Data.Attribute("Races") == "Arcade"
+          ? Database.ArcadeRaces.Select(race => new CRaceParams() { TrackName = (string)race.Attribute("Track"), Objective = (string)race.Attribute("Objective"), LapCount = 1 }).ToList()
+          : Database.Tracks.Select(track => new CRaceParams() { TrackName = track.TrackName, LapCount = 1 }).ToList();
+      }
       mRace = null;
       RaceActive = false;
     }

@@ -11,13 +11,13 @@ namespace OffRoad.Tests {
     private static readonly string[] Start = { "down", "down", "down", "down", "down", "a" };
 
     [Fact]
-    public void SingleRaceSetupReachesTheRace() {
-      var screens = Play(SingleRace, "down", "down", "down", "right", "up", "up", "up", "right", "down", "right", "down", "right", "down", "down", "down", "a");
+    public void SingleRaceSetupReachesTheRaceAlsoAfterLeavingAndComingBack() {
+      var screens = Play(SingleRace, "down", "down", "down", "right", "up", "up", "up", "right", "down", "right", "down", "right", "b", "a", Start);
 
       Assert.Contains("SingleRaceTitle", screens[2]);
       Assert.DoesNotContain("TimeTrialTitle", screens[2]);
       Assert.Contains("Minimap [minimap_desert_loop]", screens[10]);
-      Assert.Contains("* race on Desert Loop (reversed), laps: 2, difficulty: MEDIUM, drivers: Player One, Dusty, Rocco, Blaze", screens[18]);
+      Assert.Contains("* race on Desert Loop (reversed), laps: 2, difficulty: MEDIUM, drivers: Player One, Dusty, Rocco, Blaze", screens[22]);
     }
 
     [Fact]
