@@ -89,7 +89,7 @@ namespace Engine.Games.Racing {
       Display = display;
       for(int index = 0; index < ControllerManager.ActiveControllersCount; ++index) {
         IController controller = ControllerManager.GetActiveController(index);
-        Drivers.Add(new CDriver() { Name = controller.ProfileName, Controller = controller, TopSpeed = mDatabase.Speed("TopSpeed") });
+        Drivers.Add(new CDriver() { Name = controller.ProfileName, Controller = controller, TopSpeed = mDatabase.TopSpeed });
       }
       foreach(XElement computer in mDatabase.Computers.Take(timeTrial ? 0 : 4 - Drivers.Count)) {
         string[] speeds = ((string)computer.Attribute("Speeds")).Split('|');
@@ -135,7 +135,7 @@ namespace Engine.Games.Racing {
 
     // One frame: the held controls run out; once the race runs, the clock and the vehicles move.
     internal void Update(TTime elapsed, bool running) {
-      foreach(CDriver driver in Drivers.ToList()) {
+      foreach(CDriver driver in Drivers) {
         if(running && !driver.Finished) {
           Drive(driver, elapsed.Milliseconds / 1000f);
           CountLaps(driver);
@@ -169,7 +169,7 @@ namespace Engine.Games.Racing {
       bool rewinding = control == "rewind" && vehicle.Rewind();
       if(control != "rewind") {
         int steering = control == "steer" ? (driver.Control.Contains("left") ? -1 : 1) : 0;
-        vehicle.Move(seconds, control == "drive" ? 1 : control == "reverse" ? -1 : 0, steering, driver.TopSpeed, mDatabase.Speed("ReverseSpeed"));
+        vehicle.Move(seconds, control == "drive" ? 1 : control == "reverse" ? -1 : 0, steering, driver.TopSpeed, mDatabase.ReverseSpeed);
         if(Math.Abs(vehicle.Offset) > mDatabase.HalfWidth) {
           driver.RespawnTime = RespawnDelay;
           if(shown) {

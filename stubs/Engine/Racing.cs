@@ -134,6 +134,7 @@ namespace Engine.Games.Racing {
     internal List<CObjective> Objectives;
     internal List<XElement> ArcadeRaces, Computers;
     internal IVoicePlayer VoicePlayer;
+    internal float TopSpeed, ReverseSpeed, HalfWidth; // m/s (km/h in the data), m/s, m
 
     public static CDatabase Singleton { get; internal set; }
 
@@ -147,6 +148,9 @@ namespace Engine.Games.Racing {
       ArcadeRaces = data.Elements("ArcadeRace").ToList();
       Computers = data.Elements("Computer").ToList();
       VoicePlayer = (IVoicePlayer)CReflectionHelper.CreateInstance((string)data.Attribute("VoicePlayer"));
+      TopSpeed = (float)data.Attribute("TopSpeed") / 3.6f;
+      ReverseSpeed = (float)data.Attribute("ReverseSpeed") / 3.6f;
+      HalfWidth = (float)data.Attribute("HalfWidth");
       Objectives = data.Elements("Objective").Select(objective => new CObjective() {
         Name = (string)objective.Attribute("Name"), Levels = objective.Elements("Level").ToArray()
       }).ToList();
@@ -156,13 +160,6 @@ namespace Engine.Games.Racing {
     internal string LayerName(string kind) {
       return (string)mData.Attribute(kind + "Layer");
     }
-
-    // A speed that the data gives in km/h, in m/s.
-    internal float Speed(string name) {
-      return (float)mData.Attribute(name) / 3.6f;
-    }
-
-    internal float HalfWidth { get { return (float)mData.Attribute("HalfWidth"); } }
 
     public CTrackParams GetTrackParams(string trackName) {
       return Tracks.Find(track => track.TrackName == trackName);
