@@ -272,7 +272,7 @@ namespace Engine.Games.Racing {
 
     private static bool KilometresPerHour {
       get {
-        CCommonProfileData profile = ControllerManager.GetProfileData<CCommonProfileData>(EControllerId.ePlayer1);
+        CCommonProfileData profile = CCommonProfileData.PlayerOne;
         return profile != null && profile.SpeedDisplay == 1;
       }
     }

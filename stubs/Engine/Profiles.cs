@@ -30,6 +30,11 @@ namespace Engine.Games.Racing {
       mUserName = userName;
     }
 
+    // Controller one's profile; none for a guest.
+    internal static CCommonProfileData PlayerOne {
+      get { return ControllerManager.GetProfileData<CCommonProfileData>(EControllerId.ePlayer1); }
+    }
+
     private string FilePath { get { return StorageManager.GetFilePath(mUserName + ".profile"); } }
 
     public void Save() {
@@ -82,12 +87,8 @@ namespace Engine.Games.Racing {
     public COptionsMenu(CLayerParams param) : base(param) {
     }
 
-    private static CCommonProfileData Profile {
-      get { return ControllerManager.GetProfileData<CCommonProfileData>(EControllerId.ePlayer1); }
-    }
-
     protected override void OnOpen(object param) {
-      CCommonProfileData profile = Profile;
+      CCommonProfileData profile = CCommonProfileData.PlayerOne;
       SetSpinnerValue("SoundVolume", SoundPlayer.SoundVolume);
       SetSpinnerValue("MusicVolume", SoundPlayer.MusicVolume);
       SetSpinnerValue("VoiceVolume", SoundPlayer.VoiceVolume);
@@ -113,7 +114,7 @@ namespace Engine.Games.Racing {
 
     private void Apply() {
       SoundPlayer.SetVolumes(GetSpinnerValue("SoundVolume"), GetSpinnerValue("MusicVolume"), GetSpinnerValue("VoiceVolume"));
-      CCommonProfileData profile = Profile;
+      CCommonProfileData profile = CCommonProfileData.PlayerOne;
       if(profile != null) {
         profile.SoundVolume = SoundPlayer.SoundVolume;
         profile.MusicVolume = SoundPlayer.MusicVolume;

@@ -116,7 +116,7 @@ namespace Engine.Games.Racing {
     // The track's target lap time: the profile's, else the data's.
     internal TTime Target {
       get {
-        CCommonProfileData profile = ControllerManager.GetProfileData<CCommonProfileData>(EControllerId.ePlayer1);
+        CCommonProfileData profile = CCommonProfileData.PlayerOne;
         long target;
         return profile != null && profile.TargetTimes.TryGetValue(Track.TrackName, out target) ? new TTime(target) : Track.TargetTime;
       }
@@ -220,7 +220,7 @@ namespace Engine.Games.Racing {
       Display.ShowCheckeredFlag(true);
       if(TimeTrial && !Params.ReverseTrack && driver.BestLap.Milliseconds < Target.Milliseconds) {
         Display.ShowNewTarget();
-        CCommonProfileData profile = ControllerManager.GetProfileData<CCommonProfileData>(EControllerId.ePlayer1);
+        CCommonProfileData profile = CCommonProfileData.PlayerOne;
         if(profile != null) {
           profile.TargetTimes[Track.TrackName] = driver.BestLap.Milliseconds;
           profile.Save();
