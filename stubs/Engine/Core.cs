@@ -138,6 +138,9 @@ namespace Engine {
       }
     }
 
+    // The game's assembly: the last one registered.
+    internal static Assembly GameAssembly { get { return mAssemblies[mAssemblies.Count - 1]; } }
+
     internal static Type FindType(string name) {
       foreach(Assembly assembly in mAssemblies) {
         Type type = assembly.GetType(name);

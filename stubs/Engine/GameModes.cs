@@ -10,6 +10,7 @@ using Engine.Gui;
 using Engine.Gui.API;
 using Engine.Input;
 using Engine.Input.API;
+using Engine.Online.API;
 
 namespace Engine.Games.Racing {
   public interface IGameMode {
@@ -102,7 +103,7 @@ namespace Engine.Games.Racing {
     public void StartRace() {
       CloseRaceLayers();
       CRaceParams race = CurrentRaceParams;
-      mRace = new CRace(race, IsTimeTrial, LayerManager.GetLayer(Database.LayerName("DriverDisplay")) as CDriverDisplayLayer);
+      mRace = new CRace(race, IsTimeTrial, LayerManager.GetLayer(Database.LayerName("DriverDisplay")) as CDriverDisplayLayer, IsOnlineRace ? SessionManager.Session : null);
       CScreen.Report("race on " + race.TrackName + (race.ReverseTrack ? " (reversed)" : "") + ", laps: " + race.LapCount + ", difficulty: "
         + (ECareerDifficultyLevel)race.Difficulty + ", drivers: " + string.Join(", ", mRace.Drivers.Select(driver => driver.Name)));
       RaceActive = true;
@@ -111,6 +112,9 @@ namespace Engine.Games.Racing {
       mPodiumShown = false;
       LayerManager.OpenLayer(Database.LayerName("Countdown"), null);
       LayerManager.OpenLayer(mRace.Display, mRace);
+      if(IsOnlineRace) {
+        LayerManager.OpenLayer(Database.LayerName("Notification"), null);
+      }
     }
 
     public void PauseRace(bool pause) {
@@ -130,6 +134,7 @@ namespace Engine.Games.Racing {
       mRace = null;
       RaceActive = false;
       RaceFinished = false;
+      FirstLocalDriverDisqualified = false;
     }
 
     private static void CloseRaceLayers() {
@@ -146,6 +151,7 @@ namespace Engine.Games.Racing {
       if(!RaceFinished) {
         string countdown = Database.LayerName("Countdown");
         mRace.Update(elapsed, !LayerManager.LayerIsOpen(countdown) || ((ICountdownLayer)LayerManager.GetLayer(countdown)).GreenLight);
+        FirstLocalDriverDisqualified = IsOnlineRace && mRace.TooLate(mRace.FirstLocalDriver);
         if(mRace.AllFinished) {
           RaceFinished = true;
           LayerManager.OpenLayer(Database.LayerName("Classification"), mRace);

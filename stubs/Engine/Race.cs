@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using Engine.Games.API;
 using Engine.Input;
 using Engine.Input.API;
+using Engine.Online;
 using Engine.Physics;
 using Microsoft.Xna.Framework;
 
@@ -71,7 +72,7 @@ namespace Engine.Games.Racing {
 
   // The race: its drivers, the clock from the green light, laps, places and the finish.
   internal class CRace {
-    private const long RespawnDelay = 2000;
+    private const long RespawnDelay = 2000, DisqualifyDelay = 30000;
     private CDatabase mDatabase = CDatabase.Singleton;
 
     internal CRaceParams Params;
@@ -81,8 +82,10 @@ namespace Engine.Games.Racing {
     internal List<CDriver> Drivers = new List<CDriver>();
     internal TTime Clock;
 
-    // The local players, then computer drivers up to four (none in time trial).
-    internal CRace(CRaceParams param, bool timeTrial, CDriverDisplayLayer display) {
+    // The local players, the remote players of an online race, then computer drivers up to four
+    // (none in time trial). A remote player's vehicle, whose way a real network would carry, drives
+    // at full throttle.
+    internal CRace(CRaceParams param, bool timeTrial, CDriverDisplayLayer display, ISession session) {
       Params = param;
       Track = mDatabase.GetTrackParams(param.TrackName);
       TimeTrial = timeTrial;
@@ -90,6 +93,12 @@ namespace Engine.Games.Racing {
       for(int index = 0; index < ControllerManager.ActiveControllersCount; ++index) {
         IController controller = ControllerManager.GetActiveController(index);
         Drivers.Add(new CDriver() { Name = controller.ProfileName, Controller = controller, TopSpeed = mDatabase.TopSpeed });
+      }
+      for(int index = 0; session != null && index < session.AllPlayersCount; ++index) {
+        IPlayer player = session.GetPlayerByIndex(index);
+        if(!player.IsLocal) {
+          Drivers.Add(new CDriver() { Name = player.Name, TopSpeed = mDatabase.TopSpeed });
+        }
       }
       foreach(XElement computer in mDatabase.Computers.Take(timeTrial ? 0 : 4 - Drivers.Count)) {
         string[] speeds = ((string)computer.Attribute("Speeds")).Split('|');
@@ -112,6 +121,12 @@ namespace Engine.Games.Racing {
     }
 
     internal bool AllFinished { get { return Drivers.All(driver => driver.Finished); } }
+
+    // A driver who has not finished a set time after the winner.
+    internal bool TooLate(CDriver driver) {
+      CDriver winner = Standings[0];
+      return driver != null && !driver.Finished && winner.Finished && (Clock - winner.RaceTime).Milliseconds > DisqualifyDelay;
+    }
 
     // The track's target lap time: the profile's, else the data's.
     internal TTime Target {

@@ -41,6 +41,7 @@ namespace Engine.Games.Racing {
       LayerManager.Reset();
       ScoreBoardManager.Load(game);
       CDatabase.Singleton = new CDatabase(racing);
+      SessionManager.Reset();
       SessionManager.InvitationHandlerClass = (string)game.Attribute("InvitationHandler");
       ControllerManager.SignIn((string)game.Attribute("ProfileName"), (string)game.Attribute("ProfileData"));
       foreach(XElement element in game.Elements("Layer")) {
@@ -156,7 +157,8 @@ namespace Engine.Games.Racing {
       }).ToList();
     }
 
-    // The name of the race's layer of a kind: Countdown, DriverDisplay, Classification, Results, Podium, Pause.
+    // The name of the race's layer of a kind: Countdown, DriverDisplay, Classification, Results, Podium, Pause,
+    // Notification.
     internal string LayerName(string kind) {
       return (string)mData.Attribute(kind + "Layer");
     }
