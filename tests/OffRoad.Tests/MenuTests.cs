@@ -40,7 +40,7 @@ namespace OffRoad.Tests {
     }
 
     [Fact]
-    public void AGuestMayNotBuy() {
+    public void AGuestMayNeitherBuyNorPlayOnline() {
       string data = File.ReadAllText(GameParams);
       XDocument guest = XDocument.Parse(data);
       guest.Root.Attribute("ProfileName").Remove();
@@ -50,6 +50,9 @@ namespace OffRoad.Tests {
 
         Assert.StartsWith("-- PurchaseNotAllowedDialog --", screens[5]);
         Assert.DoesNotContain("marketplace", string.Join("\n", screens));
+
+        SetTrialMode(false);
+        Assert.StartsWith("-- OnlinePlayNotAllowedDialog --", Play("down", "a", "down", "down", "a")[5]);
       } finally {
         File.WriteAllText(GameParams, data);
       }
