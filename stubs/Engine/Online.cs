@@ -133,6 +133,9 @@ namespace Engine.Online {
       return machine != null ? PlayerOf(machine) : null;
     }
 
+    // The machines in the session whose game hears what happens in it.
+    private List<CSession> Listeners { get { return Network.Machines.Where(machine => machine.Handler != null).ToList(); } }
+
     // Joins a session (a new one: hosts it); every machine in it hears that the player joined.
     internal void Enter(CNetworkSession network) {
       Network = network;
@@ -141,11 +144,13 @@ namespace Engine.Online {
         CNetworkSession.Network.Add(network);
       }
       network.Machines.Add(this);
-      foreach(CSession machine in network.Machines.Where(machine => machine != this && machine.Handler != null).ToList()) {
+      foreach(CSession machine in Listeners.Where(machine => machine != this)) {
         machine.Handler.OnPlayerJoinedSession(machine.PlayerOf(this), machine);
       }
-      foreach(CSession machine in Handler != null ? network.Machines.ToList() : new List<CSession>()) {
-        Handler.OnPlayerJoinedSession(PlayerOf(machine), this);
+      if(Handler != null) {
+        foreach(CSession machine in network.Machines.ToList()) {
+          Handler.OnPlayerJoinedSession(PlayerOf(machine), this);
+        }
       }
     }
 
@@ -158,7 +163,7 @@ namespace Engine.Online {
       if(Network.Machines.Count == 0) {
         CNetworkSession.Network.Remove(Network);
       }
-      foreach(CSession machine in Network.Machines.Where(machine => machine.Handler != null).ToList()) {
+      foreach(CSession machine in Listeners) {
         machine.Handler.OnPlayerLeftSession(machine.PlayerOf(this), machine);
         if(host) {
           machine.Handler.OnHostChanged(machine);
@@ -170,21 +175,21 @@ namespace Engine.Online {
     internal void End() {
       Network.Ended = true;
       CNetworkSession.Network.Remove(Network);
-      foreach(CSession machine in Network.Machines.Where(machine => machine.Handler != null).ToList()) {
+      foreach(CSession machine in Listeners) {
         machine.Handler.OnSessionEnded(machine);
       }
     }
 
     public void StartGame() {
       Network.Playing = true;
-      foreach(CSession machine in Network.Machines.Where(machine => machine.Handler != null).ToList()) {
+      foreach(CSession machine in Listeners) {
         machine.Handler.OnGameStarted(machine);
       }
     }
 
     public void EndGame() {
       Network.Playing = false;
-      foreach(CSession machine in Network.Machines.Where(machine => machine.Handler != null).ToList()) {
+      foreach(CSession machine in Listeners) {
         machine.Handler.OnGameEnded(machine);
       }
     }
