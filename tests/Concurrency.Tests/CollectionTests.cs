@@ -44,6 +44,23 @@ namespace Concurrency.Tests
       Assert.Throws<ArgumentOutOfRangeException>(() => new ThreadSafeDictionary<int, int>(0));
     }
 
+    [Fact]
+    public void DictionaryKeepsOneEntryPerKeyPastRemovedSlots()
+    {
+      // keys 4 and 0 share the first slot of four; removing 4 leaves a removed slot before 0
+      ThreadSafeDictionary<int, string> dictionary = new ThreadSafeDictionary<int, string>(4);
+      dictionary.Add(4, "four");
+      dictionary.Add(0, "zero");
+      dictionary.Remove(4);
+      dictionary.Set(0, "set");
+      dictionary.Add(0, "added");
+      dictionary.Add(int.MinValue, "min");
+      string value;
+      Assert.True(dictionary.TryGetValue(0, out value));
+      Assert.Equal("added", value);
+      Assert.Equal(new[] { 0, int.MinValue }, dictionary.Select(pair => pair.Key).OrderByDescending(key => key));
+    }
+
     #endregion
 
     #region L6 LinqHelper

@@ -46,12 +46,18 @@ internal class ThreadSafeDictionary<TKey,TValue> : IEnumerable<KeyValuePair<TKey
         this._buckets=array;
     }
     private static bool TryAddInternal(Entry[] buckets,TKey key,TValue value) {
-        int start=Math.Abs(key.GetHashCode())%buckets.Length;
+        int start=(key.GetHashCode()&int.MaxValue)%buckets.Length;
         int index=start;
+        int removed=-1;
         bool added=false;
         do {
             Entry bucket=buckets[index];
-            if (bucket.State==EntryState.Empty || bucket.State==EntryState.Removed || ObjectEqualityComparer.Equals(key,bucket.Key)) {
+            if (bucket.State==EntryState.Removed && removed<0) {
+                removed=index;
+            } else if (bucket.State==EntryState.Empty || (bucket.State==EntryState.Occupied && ObjectEqualityComparer.Equals(key,bucket.Key))) {
+                if (bucket.State==EntryState.Empty && removed>=0) {
+                    index=removed;
+                }
                 buckets[index]=new Entry{
                     Key=key,
                     Value=value,
@@ -72,24 +78,29 @@ internal class ThreadSafeDictionary<TKey,TValue> : IEnumerable<KeyValuePair<TKey
     public void Set(TKey key,TValue value) {
         Entry[] buckets;
         bool found=false;
-        do {
-            buckets=this._buckets;
-            int start=Math.Abs(key.GetHashCode())%buckets.Length;
-            int index=start;
+        try {
+            this._bucketLocks.AcquireAllLocks();
             do {
-                Entry bucket=buckets[index];
-                if (ObjectEqualityComparer.Equals(key,bucket.Key)) {
-                    buckets[index]=new Entry{
-                        Key=key,
-                        Value=value,
-                        State=EntryState.Occupied,
-                    };
-                    found=true;
-                    break;
-                }
-                index=(index+1)%buckets.Length;
-            } while (index!=start);
-        } while (buckets!=this._buckets);
+                buckets=this._buckets;
+                int start=(key.GetHashCode()&int.MaxValue)%buckets.Length;
+                int index=start;
+                do {
+                    Entry bucket=buckets[index];
+                    if (bucket.State==EntryState.Occupied && ObjectEqualityComparer.Equals(key,bucket.Key)) {
+                        buckets[index]=new Entry{
+                            Key=key,
+                            Value=value,
+                            State=EntryState.Occupied,
+                        };
+                        found=true;
+                        break;
+                    }
+                    index=(index+1)%buckets.Length;
+                } while (index!=start);
+            } while (buckets!=this._buckets);
+        } finally {
+            this._bucketLocks.ReleaseAllLocks();
+        }
         if (!found) {
             this.Add(key,value);
         }
@@ -97,7 +108,7 @@ internal class ThreadSafeDictionary<TKey,TValue> : IEnumerable<KeyValuePair<TKey
     private bool TryGetEntry(TKey key,out Entry entry) {
         entry=default(Entry);
         Entry[] buckets=this._buckets;
-        int start=Math.Abs(key.GetHashCode())%buckets.Length;
+        int start=(key.GetHashCode()&int.MaxValue)%buckets.Length;
         int index=start;
         do {
             Entry bucket=buckets[index];
@@ -130,7 +141,7 @@ internal class ThreadSafeDictionary<TKey,TValue> : IEnumerable<KeyValuePair<TKey
         try {
             this._bucketLocks.AcquireAllLocks();
             Entry[] buckets=this._buckets;
-            int start=Math.Abs(key.GetHashCode())%buckets.Length;
+            int start=(key.GetHashCode()&int.MaxValue)%buckets.Length;
             int index=start;
             do {
                 Entry bucket=buckets[index];
