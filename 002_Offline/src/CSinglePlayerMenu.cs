@@ -40,9 +40,9 @@ protected override void OnOpen(object param)
 
 protected override void OnClose(bool closingAllLayers)
 {
-    RegisterSpinnerCallback("SingleRace", null);
-    RegisterSpinnerCallback("TimeTrial", null);
-    RegisterSpinnerCallback("Arcade", null);
+    RegisterFocusCallback("SingleRace", null);
+    RegisterFocusCallback("TimeTrial", null);
+    RegisterFocusCallback("Arcade", null);
     base.OnClose(closingAllLayers);
 }
 

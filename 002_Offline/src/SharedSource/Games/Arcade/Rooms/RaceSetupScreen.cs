@@ -325,7 +325,7 @@ namespace OffRoad
             if ( objective != null )
             {
                mGameMode.CurrentRaceParams.LapCount = objective.GetLaps( mGameMode.CurrentRaceParams.Difficulty );
-               SetSpinnerValue( "Laps", mGameMode.CurrentRaceParams.Difficulty );
+               SetSpinnerValue( "Laps", mGameMode.CurrentRaceParams.LapCount - 1 );
             }
          }
       }
