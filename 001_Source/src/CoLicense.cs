@@ -46,9 +46,9 @@ namespace Concurrency
     internal TimeSpan duration;
     internal string product;
     internal byte[] token;
-    private Watcher watcher;
-    private Watcher usageTimer;
-    private ChannelHandle lockStream;
+    private IDisposable watcher;
+    private IDisposable usageTimer;
+    private Semaphore lockSemaphore;
     internal ValidationResult lastStatus;
     private UsageTracker usageData;
     private KeyValueStore settingsStore;
@@ -1209,12 +1209,12 @@ namespace Concurrency
     {
       try
       {
-        if (lockStream != null)
+        if (lockSemaphore != null)
         {
           if (release)
-            lockStream.Release(1);
-          lockStream.Close();
-          lockStream = null;
+            lockSemaphore.Release(1);
+          lockSemaphore.Close();
+          lockSemaphore = null;
         }
       }
       catch { }
@@ -1404,28 +1404,28 @@ namespace Concurrency
     internal void Deserialize(byte[] data)
     {
       int offset = 0;
-      Features = (LicenseFlags)ByteReader.ReadInt32(data, offset);
+      Features = (LicenseFlags)BitConverter.ToInt32(data, offset);
       offset += 4;
       if ((Features & LicenseFlags.HasKind) != 0)
       {
-        kind = (LicenseKind)ByteReader.ReadUInt32(data, offset);
+        kind = (LicenseKind)BitConverter.ToUInt32(data, offset);
         offset += 4;
       }
       if ((Features & LicenseFlags.HasStartDate) != 0)
       {
-        long fileTime = ByteReader.ReadInt64(data, offset);
+        long fileTime = BitConverter.ToInt64(data, offset);
         startDate = DateTime.FromFileTime(fileTime);
         offset += 8;
       }
       if ((Features & LicenseFlags.HasEndDate) != 0)
       {
-        long fileTime = ByteReader.ReadInt64(data, offset);
+        long fileTime = BitConverter.ToInt64(data, offset);
         endDate = DateTime.FromFileTime(fileTime);
         offset += 8;
       }
       if ((Features & LicenseFlags.HasToken) != 0)
       {
-        int tokenLength = ByteReader.ReadInt16(data, offset);
+        int tokenLength = BitConverter.ToInt16(data, offset);
         offset += 2;
         token = new byte[tokenLength];
         Buffer.BlockCopy(data, offset, token, 0, tokenLength);
@@ -1433,22 +1433,22 @@ namespace Concurrency
       }
       if ((Features & LicenseFlags.HasHitLimit) != 0)
       {
-        hitLimit = ByteReader.ReadInt16(data, offset);
+        hitLimit = BitConverter.ToInt16(data, offset);
         offset += 2;
       }
       if ((Features & LicenseFlags.HasWarnLimit) != 0)
       {
-        warnLimit = ByteReader.ReadInt16(data, offset);
+        warnLimit = BitConverter.ToInt16(data, offset);
         offset += 2;
       }
       if ((Features & LicenseFlags.HasDayLimit) != 0)
       {
-        dayLimit = ByteReader.ReadInt16(data, offset);
+        dayLimit = BitConverter.ToInt16(data, offset);
         offset += 2;
       }
       if ((Features & LicenseFlags.HasFileLimit) != 0)
       {
-        fileLimit = ByteReader.ReadInt16(data, offset);
+        fileLimit = BitConverter.ToInt16(data, offset);
         offset += 2;
       }
       if ((Features & LicenseFlags.HasDaysLimit) != 0)
@@ -1458,22 +1458,22 @@ namespace Concurrency
       }
       if ((Features & LicenseFlags.HasGraceDays) != 0)
       {
-        graceDays = ByteReader.ReadInt16(data, offset);
+        graceDays = BitConverter.ToInt16(data, offset);
         offset += 2;
       }
       if ((Features & LicenseFlags.HasUsageLimit) != 0)
       {
-        usageLimit = ByteReader.ReadInt16(data, offset);
+        usageLimit = BitConverter.ToInt16(data, offset);
         offset += 2;
       }
       if ((Features & LicenseFlags.HasSeats) != 0)
       {
-        seats = ByteReader.ReadInt16(data, offset);
+        seats = BitConverter.ToInt16(data, offset);
         offset += 2;
       }
       if ((Features & LicenseFlags.HasProduct) != 0)
       {
-        int productLength = ByteReader.ReadUInt16(data, offset);
+        int productLength = BitConverter.ToUInt16(data, offset);
         offset += 2;
         if (productLength > 0)
         {
@@ -1519,7 +1519,7 @@ namespace Concurrency
       }
       if ((Features & LicenseFlags.HasPublisher) != 0)
       {
-        int publisherLength = ByteReader.ReadUInt16(data, offset);
+        int publisherLength = BitConverter.ToUInt16(data, offset);
         offset += 2;
         if (publisherLength > 0)
         {
@@ -1543,12 +1543,12 @@ namespace Concurrency
       }
       if ((Features & LicenseFlags.HasDuration) != 0)
       {
-        duration = new TimeSpan(ByteReader.ReadInt64(data, offset));
+        duration = new TimeSpan(BitConverter.ToInt64(data, offset));
         offset += 8;
       }
       if ((Features & LicenseFlags.HasComment) != 0)
       {
-        int commentLength = ByteReader.ReadUInt16(data, offset);
+        int commentLength = BitConverter.ToUInt16(data, offset);
         offset += 2;
         if (commentLength > 0)
         {
@@ -1558,7 +1558,7 @@ namespace Concurrency
       }
       if ((Features & LicenseFlags.HasRenewMinutes) != 0)
       {
-        renewMinutes = ByteReader.ReadInt32(data, offset);
+        renewMinutes = BitConverter.ToInt32(data, offset);
         offset += 4;
       }
       rawData = data;
@@ -1930,8 +1930,8 @@ namespace Concurrency
 
     private void TransferResources(License other)
     {
-      lockStream = other.lockStream;
-      other.lockStream = null;
+      lockSemaphore = other.lockSemaphore;
+      other.lockSemaphore = null;
       watcher = other.watcher;
       other.watcher = null;
       usageTimer = other.usageTimer;

@@ -98,37 +98,4 @@ namespace Concurrency
 
     #endregion
   }
-
-  // reads the values that BitConverter wrote
-  internal static class ByteReader
-  {
-    #region Reading
-
-    internal static short ReadInt16(byte[] data, int offset)
-    {
-      return BitConverter.ToInt16(data, offset);
-    }
-
-    internal static int ReadInt32(byte[] data, int offset)
-    {
-      return BitConverter.ToInt32(data, offset);
-    }
-
-    internal static long ReadInt64(byte[] data, int offset)
-    {
-      return BitConverter.ToInt64(data, offset);
-    }
-
-    internal static ushort ReadUInt16(byte[] data, int offset)
-    {
-      return BitConverter.ToUInt16(data, offset);
-    }
-
-    internal static uint ReadUInt32(byte[] data, int offset)
-    {
-      return BitConverter.ToUInt32(data, offset);
-    }
-
-    #endregion
-  }
 }

@@ -1,7 +1,3 @@
-// the watcher and usage timer are only disposed, and the lock stream is a semaphore
-global using Watcher = System.IDisposable;
-global using ChannelHandle = System.Threading.Semaphore;
-
 using System;
 
 namespace Concurrency
