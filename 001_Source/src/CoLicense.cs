@@ -886,8 +886,7 @@ namespace Concurrency
           throw new InvalidOperationException(ResourceStrings.GetString(8284));
         if (value == null || value.Length == 0)
           return;
-        byte[] decodedBlock = Convert.FromBase64String(value);
-        Token = decodedBlock;
+        Token = Convert.FromBase64String(value);
       }
     }
 
@@ -940,12 +939,10 @@ namespace Concurrency
     [MethodImpl(MethodImplOptions.PreserveSig)]
     public string GetMachineTokenText()
     {
-      string text = string.Empty;
       byte[] machineToken = GetMachineToken();
       if (LicenseUtil.IsNullOrEmpty(machineToken))
-        return text;
-      text = Convert.ToBase64String(machineToken);
-      return text;
+        return string.Empty;
+      return Convert.ToBase64String(machineToken);
     }
 
     internal virtual bool CheckEnvironment()
@@ -2078,7 +2075,6 @@ namespace Concurrency
     [MethodImpl(MethodImplOptions.PreserveSig)]
     public virtual bool ResetStore()
     {
-      bool reset = false;
       try
       {
         if (source == LicenseSource.IsolatedStorage)
@@ -2097,7 +2093,7 @@ namespace Concurrency
         }
       }
       catch { }
-      return reset;
+      return false;
     }
 
     public string ResourceName
@@ -2121,8 +2117,7 @@ namespace Concurrency
     {
       try
       {
-        string name = LicenseUtil.GetHashName(encodedKey);
-        return name;
+        return LicenseUtil.GetHashName(encodedKey);
       }
       catch { }
       return string.Empty;
@@ -2304,7 +2299,6 @@ namespace Concurrency
         throw new ArgumentNullException(ResourceStrings.GetString(9373));
       if (product == null)
         product = string.Empty;
-      bool registered = false;
       try
       {
         string[] names = new string[] { ResourceStrings.GetString(9373), ResourceStrings.GetString(9040), ResourceStrings.GetString(8827), ResourceStrings.GetString(8862) };
@@ -2318,7 +2312,7 @@ namespace Concurrency
         }
       }
       catch { }
-      return registered;
+      return false;
     }
 
     [MethodImpl(MethodImplOptions.PreserveSig)]

@@ -26,8 +26,7 @@ internal class ThreadSafeDictionary<TKey,TValue> : IEnumerable<KeyValuePair<TKey
     public void Add(TKey key,TValue value) {
         try {
             this._bucketLocks.AcquireAllLocks();
-            bool flag=TryAddInternal(this._buckets,key,value);
-            if (!flag) {
+            if (!TryAddInternal(this._buckets,key,value)) {
                 this.GrowTable();
                 TryAddInternal(this._buckets,key,value);
             }
@@ -215,7 +214,7 @@ internal class ThreadSafeDictionary<TKey,TValue> : IEnumerable<KeyValuePair<TKey
         public TValue Value;
         public EntryState State;
     }
-    private enum EntryState : int {
+    private enum EntryState {
         Empty=0,
         Occupied=1,
         Removed=2,

@@ -306,7 +306,7 @@ namespace Concurrency
   internal class KeyValueStore
   {
     internal License store;
-    private bool IsLoaded;
+    private bool loaded;
 
     internal Dictionary<string, string> values = new Dictionary<string, string>();
 
@@ -318,10 +318,10 @@ namespace Concurrency
 
     private void EnsureLoaded()
     {
-      if (!IsLoaded)
+      if (!loaded)
       {
         LoadState();
-        IsLoaded = true;
+        loaded = true;
       }
     }
 
@@ -348,7 +348,7 @@ namespace Concurrency
 
     internal virtual void LoadState()
     {
-      IsLoaded = true;
+      loaded = true;
 
       byte[] data = store.LoadSettingsState();
       if (data != null && data.Length > 0)
@@ -382,9 +382,8 @@ namespace Concurrency
 
       foreach (string key in values.Keys)
       {
-        w.Write(key.ToString());
-        var val = values[key];
-        w.Write(val != null ? val.ToString() : null);
+        w.Write(key);
+        w.Write(values[key]);
       }
 
       return w.GetBytes();
