@@ -58,8 +58,6 @@ public override void Update(TTime elapsed)
     
 public override void QuitRace(bool closingAllLayers)
 {
-    bool raceFinished = RaceFinished;
-
     base.QuitRace(closingAllLayers);
 
     if(false == closingAllLayers)

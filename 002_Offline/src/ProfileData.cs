@@ -31,11 +31,11 @@ namespace OffRoad {
       if(mArcadeResults != null && raceIndex >= 0 && raceIndex < mArcadeResults.Length) {
         TArcadeRaceResult raceResult = mArcadeResults[raceIndex];
         switch(difficultyLevel) {
-          case 1:
+          case (int)ECareerDifficultyLevel.MEDIUM:
           raceResult.mPositionMedium = GetBestPosition(raceResult.mPositionMedium, driverPosition);
           break;
 
-          case 2:
+          case (int)ECareerDifficultyLevel.HARD:
           raceResult.mPositionHard = GetBestPosition(raceResult.mPositionHard, driverPosition);
           break;
 
@@ -57,11 +57,11 @@ namespace OffRoad {
       if(mArcadeResults != null && raceIndex >= 0 && raceIndex < mArcadeResults.Length) {
         TArcadeRaceResult raceResult = mArcadeResults[raceIndex];
         switch(difficultyLevel) {
-          case 1:
+          case (int)ECareerDifficultyLevel.MEDIUM:
           driverPosition = raceResult.mPositionMedium;
           break;
 
-          case 2:
+          case (int)ECareerDifficultyLevel.HARD:
           driverPosition = raceResult.mPositionHard;
           break;
 

@@ -140,7 +140,7 @@ namespace OffRoad {
           if(mGameMode.IsSingleRace || mGameMode.IsTimeTrial || mGameMode.IsSplitScreen) {
             // Tracks past the player's unlocked count can't be raced yet
             int trackIndex = CDatabase.Singleton.GetTrackIndex(trackParams.TrackName);
-            CProfileData profileData = Engine.Input.API.ControllerManager.GetProfileData<CProfileData>(0);
+            CProfileData profileData = Engine.Input.API.ControllerManager.GetProfileData<CProfileData>(EControllerId.ePlayer1);
 
             if(profileData != null && trackIndex >= profileData.UnlockedTracks) {
               HideWindow("LockedPanel", false);
@@ -154,7 +154,7 @@ namespace OffRoad {
 
     protected virtual void OnReverseTrack(CSpinner spinner, int spinnerValue) {
       if(mGameMode != null) {
-        mGameMode.CurrentRaceParams.ReverseTrack = (spinnerValue == 0) ? false : true;
+        mGameMode.CurrentRaceParams.ReverseTrack = spinnerValue != 0;
       }
     }
 
