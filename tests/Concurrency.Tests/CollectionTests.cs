@@ -9,7 +9,7 @@ namespace Concurrency.Tests
 {
   public class CollectionTests
   {
-    #region L5 ThreadSafeDictionary
+    #region ThreadSafeDictionary
 
     [Fact]
     public void DictionaryAddsSetsFindsAndRemoves()
@@ -63,7 +63,7 @@ namespace Concurrency.Tests
 
     #endregion
 
-    #region L6 LinqHelper
+    #region LinqHelper
 
     [Fact]
     public void LinqHelpersVisitFindAndWrap()

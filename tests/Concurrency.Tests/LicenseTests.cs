@@ -29,7 +29,7 @@ namespace Concurrency.Tests
 
     #endregion
 
-    #region L1 license check
+    #region License check
 
     [Fact]
     public void UnsignedTextIsInvalid()
@@ -121,7 +121,7 @@ namespace Concurrency.Tests
 
     #endregion
 
-    #region L2 license settings
+    #region License settings
 
     [Fact]
     public void SettingsSurviveSaveAndLoad()
@@ -159,7 +159,7 @@ namespace Concurrency.Tests
 
     #endregion
 
-    #region L3 service calls
+    #region Service calls
 
     [Fact]
     public void EveryServiceCallIsRefused()
@@ -180,7 +180,7 @@ namespace Concurrency.Tests
 
     #endregion
 
-    #region L4 conversions
+    #region Conversions
 
     [Fact]
     public void KeyStringsRoundTripAndMalformedOnesAreRefused()
