@@ -160,7 +160,7 @@ namespace Concurrency
     }
 
     // undoes the escaping of PairSerializer: "~`" is "`" and "~0" is "~"
-    internal static string GetString(string text)
+    internal static string Unescape(string text)
     {
       StringBuilder builder = new StringBuilder(text.Length);
       for (int n = 0; n < text.Length; n++)

@@ -422,7 +422,7 @@ namespace Concurrency
         if (iDelim == -1)
         {
           string b = s.Substring(iStart, s.Length - iStart);
-          b = LicenseUtil.GetString(b);
+          b = LicenseUtil.Unescape(b);
           res.Add(b);
           break;
         }
@@ -444,7 +444,7 @@ namespace Concurrency
         else
         {
           string b2 = s.Substring(iSegment, iDelim - iSegment);
-          b2 = LicenseUtil.GetString(b2);
+          b2 = LicenseUtil.Unescape(b2);
           if (b2 == ResourceStrings.GetString(10722))
           {
             b2 = String.Empty;
