@@ -421,9 +421,9 @@ namespace Concurrency
         int iDelim = s.IndexOf(B_SEP, iStart);
         if (iDelim == -1)
         {
-          string b = s.Substring(iStart, s.Length - iStart);
-          b = LicenseUtil.Unescape(b);
-          res.Add(b);
+          string segment = s.Substring(iStart, s.Length - iStart);
+          segment = LicenseUtil.Unescape(segment);
+          res.Add(segment);
           break;
         }
 
@@ -443,18 +443,18 @@ namespace Concurrency
         }
         else
         {
-          string b2 = s.Substring(iSegment, iDelim - iSegment);
-          b2 = LicenseUtil.Unescape(b2);
-          if (b2 == ResourceStrings.GetString(10722))
+          string segment = s.Substring(iSegment, iDelim - iSegment);
+          segment = LicenseUtil.Unescape(segment);
+          if (segment == ResourceStrings.GetString(10722))
           {
-            b2 = String.Empty;
+            segment = String.Empty;
           }
-          else if (b2 == ResourceStrings.GetString(10725))
+          else if (segment == ResourceStrings.GetString(10725))
           {
-            b2 = ResourceStrings.GetString(10722);
+            segment = ResourceStrings.GetString(10722);
           }
 
-          res.Add(b2);
+          res.Add(segment);
         }
 
         iStart = iDelim + 1;
